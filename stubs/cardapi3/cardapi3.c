@@ -43,14 +43,15 @@ int OpenCardReader(int port, unsigned flag, unsigned baudRate)
 int GetPersonMsgW(char16_t *info, const char16_t *imageFile)
 {
     char path[4096], image[4096], line[1024];
+    const char *reader = getenv("CARDAPI3_READER");
     size_t n = 0;
     FILE *in, *out;
     if (!opened)
         return fail("card reader not open");
-    snprintf(path, sizeof path, "%s/card.txt", getenv("CARDAPI3_READER"));
+    snprintf(path, sizeof path, "%s/card.txt", reader);
     if (!(in = fopen(path, "r")))
         return fail("no card on the reader");
-    memset(info, 0, 172 * sizeof *info);
+    memset(info, 0, 172 * sizeof *info); /* the 12 fields' sizes added up */
     while (fgets(line, sizeof line, in))
     {
         char *value = strchr(line, '=');
@@ -67,7 +68,7 @@ int GetPersonMsgW(char16_t *info, const char16_t *imageFile)
     while (imageFile[n])
         n++;
     convert("UTF-8", "UTF-16LE", (char *)imageFile, n * 2, image, sizeof image, 1);
-    snprintf(path, sizeof path, "%s/photo.bmp", getenv("CARDAPI3_READER"));
+    snprintf(path, sizeof path, "%s/photo.bmp", reader);
     in = fopen(path, "rb");
     out = in ? fopen(image, "wb") : NULL;
     if (!out)
