@@ -38,6 +38,7 @@ namespace IdSydeDor.Tests
             setenv("CARDAPI3_READER", Path.Combine(AppContext.BaseDirectory, reader), 1);
             Assert.Equal(error, new IDInterfaceInvoke().ReadCardId("0", out ht));
             Assert.Null(ht);
+            Assert.NotEqual(0, IDInterfaceInvoke.CloseCardReader()); //读卡器已关闭
         }
     }
 }

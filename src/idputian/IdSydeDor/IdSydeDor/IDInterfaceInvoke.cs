@@ -36,30 +36,39 @@ namespace IdSydeDor
                 res = GetPersonMsgW(ref this.person, image);
                 if (res == 0)
                 {
-                    this.birthday = this.ConvertDate(this.person.birthday, 1);
-                    var birthday = Convert.ToDateTime(this.birthday + " 00:00:00");
-                    this.validDate = this.ConvertDate(this.person.validStart, 2) + "-";
-                    this.validDate += this.ConvertDate(this.person.validEnd, 2);
-                    short sex = this.person.sex == "男" ? (short)1 : (short)0;
-                    if (this.person.name != null)
+                    try
                     {
-                        if (!String.IsNullOrWhiteSpace(image))
+                        this.birthday = this.ConvertDate(this.person.birthday, 1);
+                        var birthday = Convert.ToDateTime(this.birthday + " 00:00:00");
+                        this.validDate = this.ConvertDate(this.person.validStart, 2) + "-";
+                        this.validDate += this.ConvertDate(this.person.validEnd, 2);
+                        short sex = this.person.sex == "男" ? (short)1 : (short)0;
+                        if (this.person.name != null)
                         {
-                            img = System.IO.File.ReadAllBytes(image);
-                            System.IO.File.Delete(image);
+                            if (!String.IsNullOrWhiteSpace(image))
+                            {
+                                img = System.IO.File.ReadAllBytes(image);
+                                System.IO.File.Delete(image);
+                            }
+                            opts.Add("Name", this.person.name);
+                            opts.Add("Sex", sex);
+                            opts.Add("CertNo", this.person.cardId);
+                            opts.Add("Birthday", birthday);
+                            opts.Add("Address", this.person.address);
+                            opts.Add("Photo", img);
                         }
-                        opts.Add("Name", this.person.name);
-                        opts.Add("Sex", sex);
-                        opts.Add("CertNo", this.person.cardId);
-                        opts.Add("Birthday", birthday);
-                        opts.Add("Address", this.person.address);
-                        opts.Add("Photo", img);
+                    }
+                    catch
+                    {
+                        CloseCardReader();
+                        throw;
                     }
                 }
                 else
                 {
                     GetErrorTextW(bf, MaxErrorTextLen);
                     this.sText = bf.ToString();
+                    CloseCardReader();
                     ht = null;
                     return this.sText;
                 }
