@@ -26,7 +26,7 @@ namespace IdSydeDor
         public string ReadCardId(string port, out Hashtable ht)
         {
             int res;
-            Hashtable opts = new Hashtable();
+            Hashtable cardInfo = new Hashtable();
             StringBuilder bf = new StringBuilder(MaxErrorTextLen);
             res = OpenCardReader(0, 2, 115200);
             if (res == 0)
@@ -50,12 +50,12 @@ namespace IdSydeDor
                                 img = System.IO.File.ReadAllBytes(image);
                                 System.IO.File.Delete(image);
                             }
-                            opts.Add("Name", this.person.name);
-                            opts.Add("Sex", sex);
-                            opts.Add("CertNo", this.person.cardId);
-                            opts.Add("Birthday", birthday);
-                            opts.Add("Address", this.person.address);
-                            opts.Add("Photo", img);
+                            cardInfo.Add("Name", this.person.name);
+                            cardInfo.Add("Sex", sex);
+                            cardInfo.Add("CertNo", this.person.cardId);
+                            cardInfo.Add("Birthday", birthday);
+                            cardInfo.Add("Address", this.person.address);
+                            cardInfo.Add("Photo", img);
                         }
                     }
                     catch
@@ -83,7 +83,7 @@ namespace IdSydeDor
             res = CloseCardReader();
             if (res == 0)
             {
-                ht = opts;
+                ht = cardInfo;
                 return "Success";
             }
             else
